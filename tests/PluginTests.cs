@@ -30,4 +30,22 @@ public class PluginTests:IDisposable
   plugin.SendMessage("OnDestroy");
   Assert.Equal(0,Send(15000));
  }
+ [Fact]public void SettingsDisableOrAreBounded()
+ {
+  Start("[General]\nEnabled = false\n[Dedicated Server]\nPlayer Limit = 12");
+  Assert.Equal(10,Join(13));
+  Start("[Dedicated Server]\nPlayer Limit = 500");
+  Assert.Equal(127,Plugin.GetPlayerLimit());
+ }
+ [Fact]public void RefusesOtherVersionAndChangedIL()
+ {
+  var log=new StringWriter();var console=Console.Out;Console.SetOut(log);Version.CurrentVersion="1.0.14";
+  try{Start("");}finally{Version.CurrentVersion="1.0.15";Console.SetOut(console);}
+  Assert.Contains("disabled; its patches were removed: System.NotSupportedException",log.ToString());
+  Assert.False(Harmony.HasAnyPatches(Plugin.Id));
+  var queueSize=AccessTools.Method(typeof(ISocket),"GetSendQueueSize");
+  var code=new[]{new CodeInstruction(OpCodes.Callvirt,queueSize),new CodeInstruction(OpCodes.Ldc_I4,10240),new CodeInstruction(OpCodes.Ret)};
+  Assert.Throws<InvalidOperationException>(()=>PatchLogic.PlayerLimit(code,queueSize,queueSize));
+  Assert.Throws<InvalidOperationException>(()=>PatchLogic.QueueBudget(code,queueSize,queueSize));
+ }
 }
