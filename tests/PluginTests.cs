@@ -10,7 +10,7 @@ public class PluginTests:IDisposable
  void Start(string cfg)
  {
   Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
-  Directory.CreateDirectory("BepInEx/config");File.WriteAllText("BepInEx/config/local.patchedbetternetworking.cfg",cfg);
+  Directory.CreateDirectory("BepInEx/config");File.WriteAllText($"BepInEx/config/{Plugin.Id}.cfg",cfg);
   plugin=new Plugin();plugin.SendMessage("Awake");
  }
  static int Join(int n){var net=new ZNet();for(int i=0;i<n;i++)net.RPC_PeerInfo(new ZRpc(),new ZPackage());return net.GetNrOfPlayers();}
